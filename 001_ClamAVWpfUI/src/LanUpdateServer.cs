@@ -382,7 +382,7 @@ namespace ClamAV_WpfUI
             }
         }
 
-        private static string GetDatabaseDirectory()
+        public static string GetDatabaseDirectory()
         {
             // Check local base dir first (for compiled deployment)
             string localDb = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "database");

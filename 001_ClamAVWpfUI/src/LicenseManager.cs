@@ -141,10 +141,10 @@ namespace ClamAV_WpfUI
         }
 
         /// <summary>
-        /// Returns (status, daysLeft, message)
+        /// Returns (Status, Days, Display)
         /// status: "TRIAL", "ACTIVATED", "EXPIRED", "REVOKED"
         /// </summary>
-        public (string status, int daysLeft, string message) GetStatus()
+        public (string Status, int Days, string Display) GetStatus()
         {
             if (_data.tier_name.Contains("Revoked") || _data.tier_name.Contains("Blocked"))
             {
@@ -494,7 +494,7 @@ namespace ClamAV_WpfUI
 
         public LicenseData GetData() => _data;
 
-        public (string dealerCode, string dealerFirm, string dealerMobile) GetDealerInfo()
+        public (string Code, string Firm, string Mobile) GetDealerInfo()
         {
             string dealerCode = !string.IsNullOrWhiteSpace(_data.dealer_code) ? _data.dealer_code.Trim() : "";
             string dealerFirm = !string.IsNullOrWhiteSpace(_data.dealer_firm) ? _data.dealer_firm.Trim() : "";
@@ -798,8 +798,9 @@ namespace ClamAV_WpfUI
         /// <summary>
         /// Checks server license status online. If key is explicitly revoked/deleted on server, 
         /// downgrades local state to reflect blocked. Otherwise falls back to offline mode.
+        /// Reason is the status code ("TRIAL", "LOCAL", "REVOKED", "NOT_FOUND", "ACTIVATED", "OFFLINE").
         /// </summary>
-        public async Task<(bool isActive, string status, string reason)> CheckServerLicenseStatusAsync()
+        public async Task<(bool IsActive, string Reason, string Message)> CheckServerLicenseStatusAsync()
         {
             if (string.IsNullOrWhiteSpace(_data.license_key) || _data.license_key == "TRIAL-ACTIVE")
             {

@@ -2460,7 +2460,7 @@ namespace ClamAV_WpfUI
             }
 
             _activeUsbPrompt = new UsbScanPromptDialog(drive,
-                onScanNow: (path) =>
+                onScan: (path) =>
                 {
                     StartTargetedDriveScan(path);
                 },

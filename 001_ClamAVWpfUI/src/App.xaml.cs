@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ClamAV_WpfUI;
+
+public partial class App : System.Windows.Application
+{
+}
