@@ -58,6 +58,8 @@ namespace ClamAV_WpfUI
         private readonly ObservableCollection<ScanExclusionItem> _exclusions = new();
         private ScanScheduleConfig _scheduleConfig = new();
         private bool _isInitializingSchedule = false;
+        private DateTimeOffset _nextScheduledRun = DateTimeOffset.MaxValue;
+        private DispatcherTimer? _scheduleTimer;
 
         // Tray & close management
         private TrayIconManager? _trayManager;
@@ -125,6 +127,7 @@ namespace ClamAV_WpfUI
             if (ListExclusions != null) ListExclusions.ItemsSource = _exclusions;
             LoadExclusions();
             LoadScheduleConfig();
+            StartScheduleTimer();
 
             string arch = Environment.Is64BitProcess ? "Windows x64 (64-bit)" : "Windows x86 (32-bit)";
             if (AboutDetailsTextBlock != null)
@@ -1624,9 +1627,24 @@ namespace ClamAV_WpfUI
             return (new DateTimeOffset(nextRun), friendlyStr);
         }
 
+        private void StartScheduleTimer()
+        {
+            _scheduleTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(20) };
+            _scheduleTimer.Tick += (s, e) =>
+            {
+                if (!_scheduleConfig.IsEnabled || DateTimeOffset.Now < _nextScheduledRun) return;
+                UpdateScheduleDisplay();
+                AppendLog($"\n[SCHEDULE] ⏰ Starting scheduled {_scheduleConfig.ScanType}...\n");
+                HandleScanOption(_scheduleConfig.ScanType.Contains("Full", StringComparison.OrdinalIgnoreCase) ? "full" : "smart");
+            };
+            _scheduleTimer.Start();
+        }
+
         private void UpdateScheduleDisplay()
         {
-            string nextScanDisplay = CalculateNextScan(_scheduleConfig).NextTimeStr;
+            var nextScan = CalculateNextScan(_scheduleConfig);
+            _nextScheduledRun = nextScan.NextRunTime;
+            string nextScanDisplay = nextScan.NextTimeStr;
             
             if (MetricNextScheduledScanText != null)
             {
