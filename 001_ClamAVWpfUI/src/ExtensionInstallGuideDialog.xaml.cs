@@ -1,11 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using Wpf.Ui.Controls;
-using MessageBox = System.Windows.MessageBox;
-using MessageBoxButton = System.Windows.MessageBoxButton;
-using MessageBoxImage = System.Windows.MessageBoxImage;
 
 namespace ClamAV_WpfUI
 {
@@ -28,22 +24,8 @@ namespace ClamAV_WpfUI
 
         private void BtnOpenFolder_Click(object sender, RoutedEventArgs e)
         {
-            try
-            {
-                string folder = GetExtensionDirectory();
-                if (Directory.Exists(folder))
-                {
-                    Process.Start(new ProcessStartInfo("explorer.exe", folder) { UseShellExecute = true });
-                }
-                else
-                {
-                    MessageBox.Show("Extension directory not found.", "Kavach Pro", MessageBoxButton.OK, MessageBoxImage.Warning);
-                }
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show("Could not open folder: " + ex.Message, "Kavach Pro", MessageBoxButton.OK, MessageBoxImage.Error);
-            }
+            // Opens the folder in Explorer the way the main window's Web Shield buttons do.
+            (Owner as MainWindow)?.OpenBrowserExtension_Click(sender, e);
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e)

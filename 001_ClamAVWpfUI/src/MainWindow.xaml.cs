@@ -1818,7 +1818,7 @@ namespace ClamAV_WpfUI
         }
 
         // Browser Shield Bridge Extension Methods
-        private void OpenBrowserExtension_Click(object sender, RoutedEventArgs e)
+        internal void OpenBrowserExtension_Click(object sender, RoutedEventArgs e)
         {
             try
             {
