@@ -33,7 +33,7 @@ namespace KavachPro.Tests
             server.Start("127.0.0.1", port);
             try
             {
-                using var http = new HttpClient { BaseAddress = new System.Uri($"http://127.0.0.1:{port}") };
+                using var http = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = new System.Uri($"http://127.0.0.1:{port}") };
 
                 using var status = JsonDocument.Parse(await http.GetStringAsync("/api/status"));
                 Assert.Equal("online", status.RootElement.GetProperty("status").GetString());
