@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.Windows;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
@@ -50,27 +51,37 @@ namespace ClamAV_WpfUI
 
         private async void BtnActivate_Click(object sender, RoutedEventArgs e)
         {
-            string key = TxtKey.Text.Trim();
+            await ActivateAsync(this, BtnActivate, TxtKey.Text.Trim(), _onActivated, key =>
+                _licenseManager.ActivateWithServerAsync(key,
+                    TxtName.Text.Trim(), TxtOfficeHome.Text.Trim(), TxtEmail.Text.Trim(), TxtPhone.Text.Trim(),
+                    TxtCountry.Text.Trim(), TxtState.Text.Trim(), TxtDistrict.Text.Trim(), TxtCity.Text.Trim(),
+                    TxtDealerCode.Text.Trim(), TxtDealerFirm.Text.Trim(), TxtDealerMobile.Text.Trim(),
+                    TxtEngineerName.Text.Trim(), TxtEngineerMobile.Text.Trim()));
+        }
+
+        /// <summary>
+        /// Activation as both licence windows do it: an empty key is refused and nothing is called;
+        /// on success the message is shown, onActivated runs and the window closes; on failure the
+        /// message is shown and the window stays open.
+        /// </summary>
+        internal static async Task ActivateAsync(Window window, UIElement button, string key, Action onActivated,
+            Func<string, Task<(bool success, string message)>> activate)
+        {
             if (string.IsNullOrEmpty(key))
             {
                 MessageBox.Show("Please enter your license key.", "License Key Required", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
-            BtnActivate.IsEnabled = false;
+            button.IsEnabled = false;
             try
             {
-                var (success, message) = await _licenseManager.ActivateWithServerAsync(key,
-                    TxtName.Text.Trim(), TxtOfficeHome.Text.Trim(), TxtEmail.Text.Trim(), TxtPhone.Text.Trim(),
-                    TxtCountry.Text.Trim(), TxtState.Text.Trim(), TxtDistrict.Text.Trim(), TxtCity.Text.Trim(),
-                    TxtDealerCode.Text.Trim(), TxtDealerFirm.Text.Trim(), TxtDealerMobile.Text.Trim(),
-                    TxtEngineerName.Text.Trim(), TxtEngineerMobile.Text.Trim());
-
+                var (success, message) = await activate(key);
                 if (success)
                 {
                     MessageBox.Show(message, "Activation Successful", MessageBoxButton.OK, MessageBoxImage.Information);
-                    _onActivated?.Invoke();
-                    Close();
+                    onActivated?.Invoke();
+                    window.Close();
                 }
                 else
                 {
@@ -79,7 +90,7 @@ namespace ClamAV_WpfUI
             }
             finally
             {
-                BtnActivate.IsEnabled = true;
+                button.IsEnabled = true;
             }
         }
 

@@ -1,8 +1,5 @@
 using System;
 using System.Windows;
-using MessageBox = System.Windows.MessageBox;
-using MessageBoxButton = System.Windows.MessageBoxButton;
-using MessageBoxImage = System.Windows.MessageBoxImage;
 
 namespace ClamAV_WpfUI
 {
@@ -57,38 +54,13 @@ namespace ClamAV_WpfUI
 
         private async void BtnRenew_Click(object sender, RoutedEventArgs e)
         {
-            string key = TxtNewKey.Text.Trim();
-            if (string.IsNullOrEmpty(key))
-            {
-                MessageBox.Show("Please enter your license key.", "License Key Required", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            BtnRenew.IsEnabled = false;
-            try
-            {
-                var d = _licenseManager.GetData();
-                var (success, message) = await _licenseManager.ActivateWithServerAsync(key,
+            var d = _licenseManager.GetData();
+            await RenewRegistrationWindow.ActivateAsync(this, BtnRenew, TxtNewKey.Text.Trim(), _onActivated, key =>
+                _licenseManager.ActivateWithServerAsync(key,
                     d.customer_name, d.office_home, d.customer_email, d.customer_phone,
                     d.country, d.state, d.district, d.city,
                     d.dealer_code, d.dealer_firm, d.dealer_mobile,
-                    d.engineer_name, d.engineer_mobile);
-
-                if (success)
-                {
-                    MessageBox.Show(message, "Renewal Successful", MessageBoxButton.OK, MessageBoxImage.Information);
-                    _onActivated?.Invoke();
-                    Close();
-                }
-                else
-                {
-                    MessageBox.Show(message, "Renewal Failed", MessageBoxButton.OK, MessageBoxImage.Error);
-                }
-            }
-            finally
-            {
-                BtnRenew.IsEnabled = true;
-            }
+                    d.engineer_name, d.engineer_mobile));
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e)
