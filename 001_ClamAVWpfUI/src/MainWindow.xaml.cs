@@ -406,6 +406,8 @@ namespace ClamAV_WpfUI
                     SetNavActive(NavHistory!, NavIconHistory!, NavTextHistory!);
                     break;
                 case "update":
+                    ViewDashboard.Visibility = Visibility.Visible;
+                    SetNavActive(NavDashboard!, NavIconDashboard!, NavTextDashboard!);
                     OpenUpdateCenterDialog();
                     break;
                 case "settings":
@@ -1002,8 +1004,10 @@ namespace ClamAV_WpfUI
             var (affinityMask, coreName) = GetAffinity();
             string recursiveArg = isRecursive ? "-r " : "";
 
+            var scanExclusions = _exclusions.Concat(QuarantineManager.GetExclusions()
+                .Select(r => new ScanExclusionItem { Type = "File", Path = r.Path })).ToList();
             string exclusionArgs = "";
-            foreach (var ex in _exclusions)
+            foreach (var ex in scanExclusions)
             {
                 if (!string.IsNullOrWhiteSpace(ex.Path))
                 {
@@ -1055,15 +1059,15 @@ namespace ClamAV_WpfUI
                         if (cancelToken.IsCancellationRequested) return;
                         if (File.Exists(t))
                         {
-                            if (!IsPathExcluded(t)) c++;
+                            if (!IsPathExcluded(t, scanExclusions)) c++;
                             continue;
                         }
-                        if (Directory.Exists(t) && !IsPathExcluded(t))
+                        if (Directory.Exists(t) && !IsPathExcluded(t, scanExclusions))
                         {
                             foreach (var _ in Directory.EnumerateFiles(t, "*", enumOptions))
                             {
                                 if (cancelToken.IsCancellationRequested) return;
-                                if (!IsPathExcluded(_))
+                                if (!IsPathExcluded(_, scanExclusions))
                                 {
                                     c++;
                                     if (c % 100 == 0) Interlocked.Exchange(ref _totalFilesToScan, c);
@@ -1098,6 +1102,7 @@ namespace ClamAV_WpfUI
 
         private void OpenUpdateCenterDialog()
         {
+            if (!CheckLicenseGuard()) return;
             var updateWin = new UpdateCenterWindow { Owner = this };
             updateWin.ShowDialog();
         }
@@ -1774,10 +1779,10 @@ namespace ClamAV_WpfUI
             }
         }
 
-        private bool IsPathExcluded(string path)
+        private static bool IsPathExcluded(string path, List<ScanExclusionItem> exclusions)
         {
-            if (string.IsNullOrWhiteSpace(path) || _exclusions.Count == 0) return false;
-            foreach (var ex in _exclusions)
+            if (string.IsNullOrWhiteSpace(path) || exclusions.Count == 0) return false;
+            foreach (var ex in exclusions)
             {
                 if (string.IsNullOrWhiteSpace(ex.Path)) continue;
                 if (ex.Type == "Folder")

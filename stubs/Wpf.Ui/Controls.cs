@@ -13,6 +13,7 @@ namespace Wpf.Ui.Controls
     public enum ControlAppearance
     {
         Primary,
+        Secondary,
         Success,
         Caution,
         Danger,
@@ -75,7 +76,7 @@ namespace Wpf.Ui.Controls
     {
         public static readonly DependencyProperty AppearanceProperty = DependencyProperty.Register(
             nameof(Appearance), typeof(ControlAppearance), typeof(Button),
-            new PropertyMetadata(ControlAppearance.Primary, (d, e) => ((Button)d).ApplyAppearance((ControlAppearance)e.NewValue)));
+            new PropertyMetadata(ControlAppearance.Secondary, (d, e) => ((Button)d).ApplyAppearance((ControlAppearance)e.NewValue)));
 
         public static readonly DependencyProperty IconProperty = DependencyProperty.Register(
             nameof(Icon), typeof(object), typeof(Button),
