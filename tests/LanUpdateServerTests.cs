@@ -59,5 +59,47 @@ namespace KavachPro.Tests
             }
             Assert.False(server.IsRunning);
         }
+
+        [Fact]
+        public async Task PackageIsWholeForConcurrentClientsAndNotServedWhenADatabaseFileIsLocked()
+        {
+            // Enough pool threads that the six downloads below are handled at the same time.
+            System.Threading.ThreadPool.SetMinThreads(16, 16);
+            var random = new System.Random(7);
+            foreach (var name in new[] { "main.cvd", "bytecode.cvd", "daily.cld" })
+            {
+                byte[] data = new byte[4 << 20];
+                random.NextBytes(data);
+                File.WriteAllBytes(Path.Combine(TestEnvironment.DatabaseDir, name), data);
+            }
+            string package = Path.Combine(Path.GetTempPath(), "Kavach_Pro_LAN_Package.kavup");
+            File.Delete(package);
+            int port = FreePort();
+            var server = LanUpdateServer.Instance;
+            server.Start("127.0.0.1", port);
+            try
+            {
+                using var http = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = new System.Uri($"http://127.0.0.1:{port}") };
+
+                var downloads = Enumerable.Range(0, 6).Select(_ => http.GetByteArrayAsync("/updates/Kavach_Pro_Update.kavup"));
+                foreach (byte[] bytes in await Task.WhenAll(downloads))
+                {
+                    using var zip = new ZipArchive(new MemoryStream(bytes));
+                    Assert.All(new[] { "main.cvd", "bytecode.cvd", "daily.cld" }, n => Assert.Equal(4 << 20, zip.GetEntry(n)!.Length));
+                }
+
+                File.Delete(package);
+                using (new FileStream(Path.Combine(TestEnvironment.DatabaseDir, "main.cvd"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                {
+                    var locked = await http.GetAsync("/updates/Kavach_Pro_Update.kavup");
+                    Assert.Equal(HttpStatusCode.NotFound, locked.StatusCode);
+                }
+            }
+            finally
+            {
+                server.Stop();
+                foreach (var name in new[] { "main.cvd", "bytecode.cvd" }) File.Delete(Path.Combine(TestEnvironment.DatabaseDir, name));
+            }
+        }
     }
 }

@@ -49,5 +49,14 @@ namespace KavachPro.Tests
             }, names);
             Assert.Contains(progress.Reports, p => p.Percentage == 100.0 && p.FilesScanned == 5 && p.ThreatsFound == 3);
         }
+
+        [Fact]
+        public async Task ThreatCloudOutageIsNotReportedAsAValidKey()
+        {
+            // TestEnvironment sends the tests' outbound HTTPS to a closed loopback port.
+            var stats = await new RansomwareProtectionService().FetchStatsAndValidateAsync();
+
+            Assert.False(stats.IsValid);
+        }
     }
 }

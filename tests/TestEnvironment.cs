@@ -35,6 +35,10 @@ namespace KavachPro.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
             Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(Root, "tmp"));
+            // Outbound HTTPS goes to a closed port on this machine, so no test reaches a real host.
+            Environment.SetEnvironmentVariable("HTTPS_PROXY", "http://127.0.0.1:9");
+            Environment.SetEnvironmentVariable("NO_PROXY", null);
+            Environment.SetEnvironmentVariable("no_proxy", null);
             Link("quarantine");
             Link("database");
             AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, recursive: true);

@@ -19,6 +19,8 @@ namespace ClamAV_WpfUI
     public class LanUpdateServer
     {
         private static LanUpdateServer _instance;
+        // Held while the all-in-one package is checked and rebuilt, so only one request builds it.
+        private static readonly object PackageLock = new object();
         /// <summary>
         /// Lazy singleton without locking, so two threads hitting it first at the same moment can
         /// each build an instance.
@@ -155,14 +157,14 @@ namespace ClamAV_WpfUI
                     // Serve dynamic premium HTML Dashboard at / or /updates
                     if (path == "/" || path == "/updates" || path == "/updates/")
                     {
-                        await ServeHtmlDashboardAsync(stream, ct);
+                        await ServeHtmlDashboardAsync(stream, method == "HEAD", ct);
                         return;
                     }
 
                     // Serve JSON Status
                     if (path == "/updates/api/status" || path == "/api/status" || path == "/updates/info")
                     {
-                        await ServeJsonStatusAsync(stream, ct);
+                        await ServeJsonStatusAsync(stream, method == "HEAD", ct);
                         return;
                     }
 
@@ -176,7 +178,7 @@ namespace ClamAV_WpfUI
             }
         }
 
-        private async Task ServeHtmlDashboardAsync(NetworkStream stream, CancellationToken ct)
+        private async Task ServeHtmlDashboardAsync(NetworkStream stream, bool headOnly, CancellationToken ct)
         {
             string dbDir = GetDatabaseDirectory();
             // File names are read, but the table below lists the fixed coreFiles whether or not
@@ -251,10 +253,10 @@ namespace ClamAV_WpfUI
             string headers = $"HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n";
             byte[] hBytes = Encoding.UTF8.GetBytes(headers);
             await stream.WriteAsync(hBytes, 0, hBytes.Length, ct);
-            await stream.WriteAsync(body, 0, body.Length, ct);
+            if (!headOnly) await stream.WriteAsync(body, 0, body.Length, ct);
         }
 
-        private async Task ServeJsonStatusAsync(NetworkStream stream, CancellationToken ct)
+        private async Task ServeJsonStatusAsync(NetworkStream stream, bool headOnly, CancellationToken ct)
         {
             var status = new
             {
@@ -279,7 +281,7 @@ namespace ClamAV_WpfUI
             string headers = $"HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n";
             byte[] hBytes = Encoding.UTF8.GetBytes(headers);
             await stream.WriteAsync(hBytes, 0, hBytes.Length, ct);
-            await stream.WriteAsync(body, 0, body.Length, ct);
+            if (!headOnly) await stream.WriteAsync(body, 0, body.Length, ct);
         }
 
         private async Task ServeFileAsync(string rawPath, NetworkStream stream, bool headOnly, CancellationToken ct)
@@ -293,14 +295,17 @@ namespace ClamAV_WpfUI
             if (requestedFile.Equals("Kavach_Pro_Update.kavup", StringComparison.OrdinalIgnoreCase) ||
                 requestedFile.Equals("Kavach_Pro_Update.zip", StringComparison.OrdinalIgnoreCase))
             {
-                // One shared temp file for all clients, so concurrent requests that trigger a
-                // rebuild can delete or rewrite it while another client is reading it.
+                // One shared temp file for all clients. It is rebuilt by one request at a time and
+                // replaced whole, so a client reading the previous package keeps a complete file.
                 string tempZipPath = Path.Combine(Path.GetTempPath(), "Kavach_Pro_LAN_Package.kavup");
                 
                 // Create or refresh temporary .kavup archive containing all database files
-                if (!File.Exists(tempZipPath) || (DateTime.Now - File.GetLastWriteTime(tempZipPath)).TotalMinutes > 60)
+                lock (PackageLock)
                 {
-                    GenerateLanPackage(tempZipPath, dbDir);
+                    if (!File.Exists(tempZipPath) || (DateTime.Now - File.GetLastWriteTime(tempZipPath)).TotalMinutes > 60)
+                    {
+                        GenerateLanPackage(tempZipPath, dbDir);
+                    }
                 }
 
                 // If the build failed and left no file, the request falls through to look for a
@@ -328,12 +333,14 @@ namespace ClamAV_WpfUI
 
         private static void GenerateLanPackage(string destPath, string dbDir)
         {
+            // Built beside the package and moved over it only when complete.
+            string buildPath = destPath + ".tmp";
             try
             {
                 // Deleted first because ZipArchiveMode.Create fails on an existing file.
-                if (File.Exists(destPath)) File.Delete(destPath);
+                if (File.Exists(buildPath)) File.Delete(buildPath);
 
-                using (var archive = ZipFile.Open(destPath, ZipArchiveMode.Create))
+                using (var archive = ZipFile.Open(buildPath, ZipArchiveMode.Create))
                 {
                     // Only these extensions are packed, compared case-insensitively; other files
                     // in the directory are left out.
@@ -348,15 +355,28 @@ namespace ClamAV_WpfUI
                         }
                     }
                 }
+                File.Move(buildPath, destPath, overwrite: true);
             }
-            catch { }
+            catch
+            {
+                // A build that fails, for example on a locked database file, leaves no package,
+                // so no incomplete archive is served.
+                try
+                {
+                    File.Delete(buildPath);
+                    File.Delete(destPath);
+                }
+                catch { }
+            }
         }
 
         private async Task StreamExistingFileAsync(string filePath, string downloadName, NetworkStream stream, bool headOnly, CancellationToken ct)
         {
-            // The length is read before streaming; if the file changes meanwhile, the bytes sent
-            // may not match Content-Length.
-            long len = new FileInfo(filePath).Length;
+            // The length is read from the open file, so it matches the bytes sent even if the
+            // package is replaced meanwhile. FileShare.Read lets several clients stream the same
+            // file at once; FileShare.Delete lets the package be replaced while one does.
+            using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 65536, true);
+            long len = fs.Length;
 
             string resHeader = $"HTTP/1.1 200 OK\r\n" +
                                $"Content-Type: application/octet-stream\r\n" +
@@ -369,16 +389,11 @@ namespace ClamAV_WpfUI
             // HEAD gets the same headers, including the real Content-Length, but no body.
             if (headOnly) return;
 
-            // FileShare.Read lets several clients stream the same file at once but fails while a
-            // writer holds it open.
-            using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, true))
+            var sendBuf = new byte[65536];
+            int n;
+            while ((n = await fs.ReadAsync(sendBuf, 0, sendBuf.Length, ct)) > 0)
             {
-                var sendBuf = new byte[65536];
-                int n;
-                while ((n = await fs.ReadAsync(sendBuf, 0, sendBuf.Length, ct)) > 0)
-                {
-                    await stream.WriteAsync(sendBuf, 0, n, ct);
-                }
+                await stream.WriteAsync(sendBuf, 0, n, ct);
             }
         }
 

@@ -109,6 +109,10 @@ namespace ClamAV_WpfUI
             bool isBootScan = Environment.GetCommandLineArgs().Any(a => a.Equals("--boot-scan", StringComparison.OrdinalIgnoreCase)) ||
                               BootScanManager.IsBootScanScheduled();
                               
+            // Loaded before a boot-time scan starts, so that scan leaves out the user's exclusions.
+            if (ListExclusions != null) ListExclusions.ItemsSource = _exclusions;
+            LoadExclusions();
+
             if (isBootScan)
             {
                 BootScanManager.ClearBootScan();
@@ -124,8 +128,6 @@ namespace ClamAV_WpfUI
                 LastScanTimestampText.Text = $"Today, {DateTime.Now:hh:mm tt}";
             }
 
-            if (ListExclusions != null) ListExclusions.ItemsSource = _exclusions;
-            LoadExclusions();
             LoadScheduleConfig();
             StartScheduleTimer();
 
@@ -763,7 +765,7 @@ namespace ClamAV_WpfUI
         {
             var drives = DriveInfo.GetDrives()
                 .Where(d => d.DriveType == DriveType.Fixed && d.IsReady)
-                .Select(d => $"\"{d.RootDirectory.FullName.TrimEnd('\\')}\"");
+                .Select(d => $"\"{d.RootDirectory.FullName}\"");
             
             TargetTextBox.Text = string.Join(" ", drives);
             if (ChkRecursive != null) ChkRecursive.IsChecked = true;
@@ -1019,13 +1021,18 @@ namespace ClamAV_WpfUI
                     }
                     else
                     {
-                        string fileRegex = System.Text.RegularExpressions.Regex.Escape(Path.GetFileName(ex.Path));
+                        // Anchored to the whole path, so only this file is left out, not every
+                        // file with the same name.
+                        string fileRegex = System.Text.RegularExpressions.Regex.Escape(ex.Path).Replace(@"\\", @"[\\/]");
+                        fileRegex = "^" + fileRegex + "$";
                         exclusionArgs += $"--exclude=\"{fileRegex}\" ";
                     }
                 }
             }
 
-            string fileListArg = string.Join(" ", targets.Select(p => $"\"{p}\""));
+            // A trailing backslash is doubled, so a drive root such as "C:\" does not escape its
+            // closing quote.
+            string fileListArg = string.Join(" ", targets.Select(p => $"\"{p}{(p.EndsWith('\\') ? "\\" : "")}\""));
 
             string args = recursiveArg + exclusionArgs + fileListArg;
 
@@ -1598,7 +1605,8 @@ namespace ClamAV_WpfUI
             }
             else
             {
-                int targetDomDay = Math.Clamp(config.DayOfMonth, 1, 28);
+                // Day 29 is the "Last Day of Month" choice, capped below to the month's length.
+                int targetDomDay = config.DayOfMonth > 28 ? 31 : Math.Clamp(config.DayOfMonth, 1, 28);
                 int daysInMonth = DateTime.DaysInMonth(now.Year, now.Month);
                 int day = Math.Min(targetDomDay, daysInMonth);
                 nextRun = new DateTime(now.Year, now.Month, day, h, m, 0);
@@ -1998,7 +2006,7 @@ namespace ClamAV_WpfUI
                     CreateNoWindow = true
                 };
 
-                _currentProcess = new Process { StartInfo = psi };
+                using var process = _currentProcess = new Process { StartInfo = psi };
                 _currentProcess.OutputDataReceived += (s, ev) =>
                 {
                     if (ev.Data == null) return;

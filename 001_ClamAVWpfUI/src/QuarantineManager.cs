@@ -269,12 +269,15 @@ public static class QuarantineManager
             try
             {
                 // Clears read-only so Delete does not fail on such files. If deletion still fails,
-                // the original stays on disk alongside the .qf, and the operation still reports
-                // success.
+                // the .qf is removed again and the quarantine fails, as the threat is still on disk.
                 File.SetAttributes(item.FilePath, FileAttributes.Normal);
                 File.Delete(item.FilePath);
             }
-            catch { }
+            catch
+            {
+                File.Delete(qFile);
+                throw;
+            }
 
             // Update index
             var records = GetQuarantinedItems();
@@ -311,7 +314,7 @@ public static class QuarantineManager
 
     /// <summary>
     /// Keeps a backup under backup\&lt;Id&gt;_&lt;name&gt;.bak, then overwrites the file in place.
-    /// A failed backup is ignored and the overwrite still happens.
+    /// A failed backup fails the repair and leaves the file untouched.
     /// </summary>
     public static bool RepairFile(ThreatItem item, out string message)
     {
@@ -331,7 +334,11 @@ public static class QuarantineManager
             {
                 File.Copy(item.FilePath, backupFile, true);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                message = "Repair failed: no backup could be made, so the file was left unchanged. " + ex.Message;
+                return false;
+            }
 
             // Lowercased, so extension matching is case-insensitive.
             string ext = Path.GetExtension(item.FilePath).ToLowerInvariant();
@@ -548,9 +555,10 @@ public static class QuarantineManager
                 (!string.IsNullOrEmpty(rec.OriginalPath) && string.Equals(q.OriginalPath, rec.OriginalPath, StringComparison.OrdinalIgnoreCase))
             );
 
-            // Only the active index is rewritten. Other directories' index files keep their
-            // copies, so GetQuarantinedItems can bring the entry back.
             SaveQuarantinedItems(allRegs);
+            // Other directories' index files drop their copies too, so GetQuarantinedItems cannot
+            // bring the restored entry back.
+            PermanentlyDeleteQuarantined(rec, out _);
 
             message = "File successfully restored to:\n" + rec.OriginalPath;
             return true;

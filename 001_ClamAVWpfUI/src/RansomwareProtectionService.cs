@@ -200,9 +200,8 @@ namespace ClamAV_WpfUI
             catch
             {
                 // On any network or parse failure the result is filled with fixed fallback figures
-                // and IsValid is set to true, so a failure is indistinguishable from a valid
-                // response to callers.
-                stats.IsValid = true;
+                // and IsValid is set to false, so callers can tell the outage from a valid key.
+                stats.IsValid = false;
                 stats.ClientEmail = "KAVACH Pro Shield Active";
                 stats.TotalVictims = 34380;
                 stats.TotalGroups = 428;

@@ -296,21 +296,33 @@ namespace ClamAV_WpfUI
             if (System.Windows.MessageBox.Show($"Quarantine all {_threatsList.Count} detected ransomware threat(s)?\n\nThreats will be encrypted and safely isolated in the Quarantine Vault.", "Quarantine All", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
                 int successCount = 0;
+                int failedCount = 0;
                 // Iterates over a snapshot so that any change to the collection during quarantine
                 // cannot break the enumeration.
                 foreach (var threat in _threatsList.ToList())
                 {
                     if (QuarantineManager.QuarantineFile(threat, out string msg))
                     {
-                        // Failed items are counted out silently. Their messages are not logged
-                        // here.
                         successCount++;
+                    }
+                    else
+                    {
+                        failedCount++;
+                        AppendLog($"❌ Could not quarantine {threat.FilePath}: {msg}");
                     }
                 }
 
                 AppendLog($"✔ Successfully quarantined {successCount} ransomware threat(s).");
-                System.Windows.MessageBox.Show($"Successfully quarantined {successCount} threat(s). System is protected.", "Quarantine Complete", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
-                BtnQuarantineAll.Visibility = Visibility.Collapsed;
+                if (failedCount > 0)
+                {
+                    // The button stays, so the threats still on disk can be tried again.
+                    System.Windows.MessageBox.Show($"Quarantined {successCount} threat(s), but {failedCount} could not be quarantined and are still active. See the scan log for details.", "Quarantine Incomplete", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+                }
+                else
+                {
+                    System.Windows.MessageBox.Show($"Successfully quarantined {successCount} threat(s). System is protected.", "Quarantine Complete", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+                    BtnQuarantineAll.Visibility = Visibility.Collapsed;
+                }
             }
         }
 

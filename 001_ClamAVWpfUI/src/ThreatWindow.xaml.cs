@@ -302,24 +302,38 @@ namespace ClamAV_WpfUI
         private void BtnQuarantineAll_Click(object sender, RoutedEventArgs e)
         {
             int count = 0;
+            int failed = 0;
             // ToList takes a snapshot of the actionable items before any action changes their
             // state. Items that are already handled are skipped through CanAct.
             var active = _threats.Where(t => t.CanAct).ToList();
             foreach (var item in active)
             {
-                // Per-item failure messages are dropped. Only successes are counted, so the total
-                // can be lower than the number attempted.
+                // Per-item failure messages are dropped; failed items stay actionable in the list
+                // and are counted, so the summary does not claim the system is protected.
                 if (QuarantineManager.QuarantineFile(item, out _))
                 {
                     count++;
+                }
+                else
+                {
+                    failed++;
                 }
             }
             RefreshCounts();
             RefreshQuarantineVault();
             ActionStatusText.Text = $"✔ Successfully quarantined {count} infected file(s).";
-            MessageBox.Show(
-                $"{count} infected file(s) have been safely quarantined and encrypted.\n\nYour system is now protected.",
-                "Quarantine Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            if (failed > 0)
+            {
+                MessageBox.Show(
+                    $"{count} infected file(s) have been quarantined, but {failed} could not be quarantined and are still active.",
+                    "Quarantine Incomplete", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+            else
+            {
+                MessageBox.Show(
+                    $"{count} infected file(s) have been safely quarantined and encrypted.\n\nYour system is now protected.",
+                    "Quarantine Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
         }
 
         private void BtnRepairAll_Click(object sender, RoutedEventArgs e)

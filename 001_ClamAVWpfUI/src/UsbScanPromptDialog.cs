@@ -19,7 +19,7 @@ namespace ClamAV_WpfUI
 
         public UsbScanPromptDialog(System.IO.DriveInfo drive, Action<string> onScan, Action? onSkip = null)
             : this(drive.RootDirectory.FullName, 
-                   string.IsNullOrWhiteSpace(drive.VolumeLabel) ? $"Removable Disk ({drive.Name.TrimEnd('\\')})" : $"{drive.VolumeLabel} ({drive.Name.TrimEnd('\\')})",
+                   !drive.IsReady || string.IsNullOrWhiteSpace(drive.VolumeLabel) ? $"Removable Disk ({drive.Name.TrimEnd('\\')})" : $"{drive.VolumeLabel} ({drive.Name.TrimEnd('\\')})",
                    FormatDriveSpecs(drive), 
                    onScan, 
                    onSkip)
