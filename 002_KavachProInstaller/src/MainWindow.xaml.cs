@@ -500,6 +500,8 @@ Support Email: support@vendor-site.example
         try
         {
             System.IO.Directory.CreateDirectory(_installDir);
+            // What the folder held before setup is not recorded as installed, so uninstall keeps it.
+            var existingEntries = new System.IO.DirectoryInfo(_installDir).GetFileSystemInfos().Select(i => i.Name).ToList();
 
             // Extract from embedded payload.zip resource if exists, otherwise read local file or fall back to the developer build folder
             System.IO.Stream? payloadStream = null;
@@ -638,6 +640,14 @@ Support Email: support@vendor-site.example
                 }
                 catch { /* Ignore self copy targets */ }
             }
+
+            // Record the top-level files and folders setup placed here (added to an earlier record),
+            // which are all that uninstall removes.
+            string manifestPath = System.IO.Path.Combine(_installDir, "uninstall.lst");
+            var installedEntries = new System.IO.DirectoryInfo(_installDir).GetFileSystemInfos().Select(i => i.Name).Except(existingEntries)
+                .Concat(System.IO.File.Exists(manifestPath) ? System.IO.File.ReadAllLines(manifestPath) : Array.Empty<string>())
+                .Append("uninstall.lst").Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            System.IO.File.WriteAllLines(manifestPath, installedEntries);
 
             // Create shortcuts
             TxtActionName.Text = "Creating desktop & start menu shortcuts...";
@@ -931,6 +941,10 @@ Support Email: support@vendor-site.example
             // Self-destruct delete installation path
             string currentExe = Process.GetCurrentProcess().MainModule?.FileName ?? string.Empty;
             string currentDir = AppDomain.CurrentDomain.BaseDirectory;
+            // Only the files and folders that setup recorded are removed; anything else in the
+            // folder, such as the user's own files, stays.
+            string manifestPath = System.IO.Path.Combine(currentDir, "uninstall.lst");
+            var installedEntries = System.IO.File.Exists(manifestPath) ? System.IO.File.ReadAllLines(manifestPath) : Array.Empty<string>();
 
             await Task.Run(() =>
             {
@@ -939,10 +953,15 @@ Support Email: support@vendor-site.example
                     var files = System.IO.Directory.GetFiles(currentDir, "*.*", System.IO.SearchOption.AllDirectories);
                     foreach (var f in files)
                     {
-                        if (!f.Equals(currentExe, StringComparison.OrdinalIgnoreCase))
+                        string topLevel = System.IO.Path.GetRelativePath(currentDir, f).Split(System.IO.Path.DirectorySeparatorChar)[0];
+                        if (!f.Equals(currentExe, StringComparison.OrdinalIgnoreCase) && installedEntries.Contains(topLevel, StringComparer.OrdinalIgnoreCase))
                         {
                             try { System.IO.File.Delete(f); } catch { /* ignore */ }
                         }
+                    }
+                    foreach (var d in System.IO.Directory.GetDirectories(currentDir).Where(d => installedEntries.Contains(System.IO.Path.GetFileName(d), StringComparer.OrdinalIgnoreCase)))
+                    {
+                        try { System.IO.Directory.Delete(d, recursive: true); } catch { /* ignore */ }
                     }
                 }
             });
@@ -950,16 +969,18 @@ Support Email: support@vendor-site.example
             ProgressBarUninstall.Value = 100;
             TxtUninstallStatus.Text = "Kavach Pro has been completely uninstalled.";
 
-            // Perform final self deletion cleanup via cmd
-            string cmdArgs = $"/c timeout /t 2 & del /f /q \"{currentExe}\" & rmdir /s /q \"{currentDir}\"";
+            // Perform final self deletion cleanup via cmd; rmdir without /s removes the folder only
+            // when nothing else is left in it.
+            string cmdArgs = $"/c timeout /t 2 & del /f /q \"{currentExe}\" & rmdir /q \"{currentDir}\"";
             Process.Start(new ProcessStartInfo("cmd.exe", cmdArgs) { CreateNoWindow = true, UseShellExecute = false });
 
-            MessageBox.Show("Kavach Pro Antivirus was successfully removed from your computer.", "Kavach Pro - Uninstalled", MessageBoxButton.OK, MessageBoxImage.Information);
+            // A silent uninstall shows no dialog, so unattended removal does not wait for a click.
+            if (!_isSilent) MessageBox.Show("Kavach Pro Antivirus was successfully removed from your computer.", "Kavach Pro - Uninstalled", MessageBoxButton.OK, MessageBoxImage.Information);
             Close();
         }
         catch (Exception ex)
         {
-            MessageBox.Show($"Uninstall error: {ex.Message}", "Kavach Pro", MessageBoxButton.OK, MessageBoxImage.Error);
+            if (!_isSilent) MessageBox.Show($"Uninstall error: {ex.Message}", "Kavach Pro", MessageBoxButton.OK, MessageBoxImage.Error);
             Close();
         }
     }
