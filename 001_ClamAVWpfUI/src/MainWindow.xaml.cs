@@ -1023,8 +1023,7 @@ namespace ClamAV_WpfUI
                     {
                         // Anchored to the whole path, so only this file is left out, not every
                         // file with the same name.
-                        string fileRegex = System.Text.RegularExpressions.Regex.Escape(ex.Path).Replace(@"\\", @"[\\/]");
-                        fileRegex = "^" + fileRegex + "$";
+                        string fileRegex = "^" + System.Text.RegularExpressions.Regex.Escape(ex.Path).Replace(@"\\", @"[\\/]") + "$";
                         exclusionArgs += $"--exclude=\"{fileRegex}\" ";
                     }
                 }

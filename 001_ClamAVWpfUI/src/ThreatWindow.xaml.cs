@@ -302,23 +302,19 @@ namespace ClamAV_WpfUI
         private void BtnQuarantineAll_Click(object sender, RoutedEventArgs e)
         {
             int count = 0;
-            int failed = 0;
             // ToList takes a snapshot of the actionable items before any action changes their
             // state. Items that are already handled are skipped through CanAct.
             var active = _threats.Where(t => t.CanAct).ToList();
             foreach (var item in active)
             {
-                // Per-item failure messages are dropped; failed items stay actionable in the list
-                // and are counted, so the summary does not claim the system is protected.
+                // Per-item failure messages are dropped; failed items stay actionable in the list,
+                // and the summary counts them rather than claim the system is protected.
                 if (QuarantineManager.QuarantineFile(item, out _))
                 {
                     count++;
                 }
-                else
-                {
-                    failed++;
-                }
             }
+            int failed = active.Count - count;
             RefreshCounts();
             RefreshQuarantineVault();
             ActionStatusText.Text = $"✔ Successfully quarantined {count} infected file(s).";
