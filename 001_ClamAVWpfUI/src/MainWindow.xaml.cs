@@ -2240,7 +2240,7 @@ namespace ClamAV_WpfUI
                 if (!_hasShownFirstCloseBalloon)
                 {
                     _hasShownFirstCloseBalloon = true;
-                    _trayManager?.ShowBalloon("Kavach Pro Protection Active", "Kavach Pro is running in the background to keep your PC secure.", 1);
+                    _trayManager?.ShowBalloon("Kavach Pro Protection Active", "Kavach Pro is running in the background to keep your PC secure.", TrayIconManager.NIIF_INFO);
                 }
             }
             else
@@ -2295,12 +2295,12 @@ namespace ClamAV_WpfUI
                 if (enable)
                 {
                     if (_isProtectionPaused) ResumeRealtimeProtection(isAutoResumed: true);
-                    _trayManager?.ShowBalloon("Real-Time Protection Enabled", "Kavach Pro active shields are now protecting your PC.", 1);
+                    _trayManager?.ShowBalloon("Real-Time Protection Enabled", "Kavach Pro active shields are now protecting your PC.", TrayIconManager.NIIF_INFO);
                 }
                 else
                 {
                     if (!_isProtectionPaused) PauseRealtimeProtection(0, untilRestart: true);
-                    _trayManager?.ShowBalloon("Real-Time Protection Disabled", "Real-time protection is paused. You can re-enable it anytime from the system tray.", 2);
+                    _trayManager?.ShowBalloon("Real-Time Protection Disabled", "Real-time protection is paused. You can re-enable it anytime from the system tray.", TrayIconManager.NIIF_WARNING);
                 }
             });
         }

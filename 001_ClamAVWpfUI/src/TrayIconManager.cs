@@ -70,7 +70,7 @@ namespace ClamAV_WpfUI
         /// <summary>
         /// Balloon click notification, matched in the low word of lParam like the mouse messages.
         /// </summary>
-        private const int NIN_BALLOONUSERCLICK = 1024 + 5; // 1029
+        private const int NIN_BALLOONUSERCLICK = WM_USER + 5;
 
         private const uint IMAGE_ICON = 1;
         private const uint LR_LOADFROMFILE = 0x00000010;
