@@ -963,8 +963,8 @@ namespace ClamAV_WpfUI
                 return list;
             }
 
-            var regex = System.Text.RegularExpressions.Regex.Matches(input, @"""([^""]+)""|(\S+)");
-            foreach (System.Text.RegularExpressions.Match m in regex)
+            var matches = System.Text.RegularExpressions.Regex.Matches(input, @"""([^""]+)""|(\S+)");
+            foreach (System.Text.RegularExpressions.Match m in matches)
             {
                 string p = m.Value.Trim().Trim('"', '\'');
                 if (!string.IsNullOrEmpty(p) && (File.Exists(p) || Directory.Exists(p))) list.Add(p);
@@ -1070,10 +1070,10 @@ namespace ClamAV_WpfUI
                         }
                         if (Directory.Exists(t) && !IsPathExcluded(t, scanExclusions))
                         {
-                            foreach (var _ in Directory.EnumerateFiles(t, "*", enumOptions))
+                            foreach (var file in Directory.EnumerateFiles(t, "*", enumOptions))
                             {
                                 if (cancelToken.IsCancellationRequested) return;
-                                if (!IsPathExcluded(_, scanExclusions))
+                                if (!IsPathExcluded(file, scanExclusions))
                                 {
                                     c++;
                                     if (c % 100 == 0) Interlocked.Exchange(ref _totalFilesToScan, c);
@@ -1613,8 +1613,8 @@ namespace ClamAV_WpfUI
                 if (nextRun <= now)
                 {
                     var nextMonth = now.AddMonths(1);
-                    int dInNextMonth = DateTime.DaysInMonth(nextMonth.Year, nextMonth.Month);
-                    nextRun = new DateTime(nextMonth.Year, nextMonth.Month, Math.Min(targetDomDay, dInNextMonth), h, m, 0);
+                    int daysInNextMonth = DateTime.DaysInMonth(nextMonth.Year, nextMonth.Month);
+                    nextRun = new DateTime(nextMonth.Year, nextMonth.Month, Math.Min(targetDomDay, daysInNextMonth), h, m, 0);
                 }
             }
 
