@@ -1,24 +1,5 @@
 using System.Windows;
-using System.Windows.Controls;
-using Wpf.Ui.Controls;
 
-namespace ClamAV_WpfUI
-{
-    public enum BootScanPromptType
-    {
-        ThreatTriggered,
-        UserInitiated,
-    }
-
-    public enum RansomwareScanScope
-    {
-        UserDocuments,
-        FullSystem,
-        CustomFolder,
-    }
-}
-
-#if WINDOWS
 namespace ClamAV_WpfUI
 {
     /// <summary>
@@ -67,4 +48,3 @@ namespace ClamAV_WpfUI
         }
     }
 }
-#endif
