@@ -655,13 +655,11 @@ Support Email: support@vendor-site.example
             TxtPercent.Text = "95%";
             await Task.Delay(100);
 
-            string appToLaunch = kavachExe;
-
             // Desktop Shortcut
             if (ChkDesktopShortcut.IsChecked == true)
             {
                 string desktopPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Kavach Pro.lnk");
-                CreateShortcut(desktopPath, appToLaunch, _installDir, "Kavach Pro Antivirus");
+                CreateShortcut(desktopPath, kavachExe, _installDir, "Kavach Pro Antivirus");
             }
 
             // Start Menu Shortcut
@@ -671,7 +669,7 @@ Support Email: support@vendor-site.example
                 System.IO.Directory.CreateDirectory(startMenuDir);
 
                 string lnkPath = System.IO.Path.Combine(startMenuDir, "Kavach Pro.lnk");
-                CreateShortcut(lnkPath, appToLaunch, _installDir, "Kavach Pro Antivirus");
+                CreateShortcut(lnkPath, kavachExe, _installDir, "Kavach Pro Antivirus");
 
                 // Uninstall shortcut in Start Menu
                 if (System.IO.File.Exists(uninstallerPath))
@@ -687,7 +685,7 @@ Support Email: support@vendor-site.example
             TxtPercent.Text = "97%";
             await Task.Delay(100);
 
-            RegisterInWindows(appToLaunch, uninstallerPath);
+            RegisterInWindows(kavachExe, uninstallerPath);
 
             // Initialize trial evaluation
             TxtActionName.Text = "Configuring 7-Day Free Trial...";
